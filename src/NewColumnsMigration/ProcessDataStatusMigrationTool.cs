@@ -1,0 +1,5 @@
+namespace ProcessDataStatusMigration {
+	public class ProcessDataStatusMigrationTool : NewColumnsMigrationExecutor {
+		public ProcessDataStatusMigrationTool() {}
+	}
+}

@@ -25,13 +25,11 @@ namespace Terrasoft.Core.Entities
 
 	public enum EntitySchemaColumnUsageType
 	{
-		General,
 		Advanced
 	}
 
 	public enum EntitySchemaColumnDefSource
 	{
-		None,
 		Const,
 		SystemValue
 	}

@@ -81,8 +81,7 @@ namespace ProcessDataStatusMigration {
 			if (!string.IsNullOrWhiteSpace(envValue)) {
 				LogInfo($"[{name}] defined in environment variable");
 				if (typeof(T) == typeof(string)) {
-					object res = (T)(object)envValue;
-					return (T)res;
+					return (T)(object)envValue;
 				}
 				return JsonConvert.DeserializeObject<T>(envValue);
 			} else if (SysSettings.TryGetValue(userConnection, name, out object value)) {

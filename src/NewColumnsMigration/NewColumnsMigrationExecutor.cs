@@ -36,8 +36,7 @@ namespace ProcessDataStatusMigration {
 		public void RestartDcmCases(UserConnection userConnection, Guid entityId, string entitySchemaName) {
 			InitMsgLog(userConnection);
 			LogInfo($"RestartDcmCases for {entitySchemaName} {entityId} started");
-			var entityName = entitySchemaName;
-			var entitySchema = userConnection.EntitySchemaManager.GetInstanceByName(entityName);
+			var entitySchema = userConnection.EntitySchemaManager.GetInstanceByName(entitySchemaName);
 			var entity = entitySchema.CreateEntity(userConnection);
 			if (!entity.FetchFromDB(entityId, true)) {
 				return;

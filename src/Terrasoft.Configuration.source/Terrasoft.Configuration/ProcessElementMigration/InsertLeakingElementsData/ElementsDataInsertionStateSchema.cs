@@ -82,7 +82,7 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 
 		protected virtual EntitySchemaColumn CreateReadyColumn()
 		{
-			return new EntitySchemaColumn(this, (DataValueType)base.DataValueTypeManager.GetInstanceByName("Boolean"))
+			return new EntitySchemaColumn(this, base.DataValueTypeManager.GetInstanceByName("Boolean"))
 			{
 				UId = new Guid("e30ae298-303c-4e5c-964a-c79b7a44ebfa"),
 				Name = "Ready",
@@ -101,7 +101,7 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 
 		protected virtual EntitySchemaColumn CreateModifiedOnColumn()
 		{
-			return new EntitySchemaColumn(this, (DataValueType)base.DataValueTypeManager.GetInstanceByName("DateTime"))
+			return new EntitySchemaColumn(this, base.DataValueTypeManager.GetInstanceByName("DateTime"))
 			{
 				UId = new Guid("{9928edec-4272-425a-93bb-48743fee4b04}"),
 				Name = "ModifiedOn",
@@ -120,7 +120,7 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 
 		protected virtual EntitySchemaColumn CreateSchemaUIdColumn()
 		{
-			return new EntitySchemaColumn(this, (DataValueType)base.DataValueTypeManager.GetInstanceByName("Guid"))
+			return new EntitySchemaColumn(this, base.DataValueTypeManager.GetInstanceByName("Guid"))
 			{
 				UId = new Guid("{7d0ebf5c-c523-46d4-ac73-f68806944b35}"),
 				Name = "SchemaUId",

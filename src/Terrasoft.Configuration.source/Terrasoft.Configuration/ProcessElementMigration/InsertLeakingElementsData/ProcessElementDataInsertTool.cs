@@ -273,7 +273,7 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 		
 		private int GetScenarioStateDataItemsCount()
 		{
-			return (int) new Select(_userConnection)
+			return new Select(_userConnection)
 				.Column(Func.Count("Id"))
 				.From(StateTableName)
 				.ExecuteScalar<int>();
@@ -324,8 +324,8 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 				.WithHints(Hints.NoLock)
 				.ExecuteScalar<int>();
 
-			if(Convert.ToInt32(allItems) == 0) return;
-			var readyItems = (int)(new Select(connection)
+			if(allItems == 0) return;
+			var readyItems = (new Select(connection)
 				.Column(Func.Count("Id"))
 				.From(StateTableName)
 				.WithHints(Hints.NoLock)

@@ -164,8 +164,7 @@ namespace ProcessDataStatusMigration.NewColumnsMigration
 							gw = flowSchema.FindFlowElement(sf.TargetFlowElementUId)
 						}).Where(c =>
 						{
-							var flowElement = c.gw;
-							return flowElement != null && flowElement.BpmnElementName == "PG";
+							return c.gw != null && c.gw.BpmnElementName == "PG";
 						}).Select(c => new
 						{
 							c.gw,
@@ -199,7 +198,7 @@ namespace ProcessDataStatusMigration.NewColumnsMigration
 
 		private void FixStatusInPropertiesData(Guid elementDataId)
 		{
-			var activity = ((ProcessEngine)_userConnection.ProcessEngine).FindProcessElementByUId(elementDataId) as ProcessActivity;
+			var activity = _userConnection.ProcessEngine.FindProcessElementByUId(elementDataId);
 			if(activity == null)
 			{
 				return;
@@ -338,12 +337,10 @@ namespace ProcessDataStatusMigration.NewColumnsMigration
 					processElementData.ProcessSchemaId = reader.GetGuid(2);
 					processElementData.ProcessUId = reader.GetGuid(3);
 					processElementData.ManagerName = reader.GetString(4);
-					var fElId = token.SelectToken("$..CurrentActivityId", false);
-					var fElIdValue = Guid.Empty;
-					if(fElId != null)
+					var activityIdToken = token.SelectToken("$..CurrentActivityId", false);
+					if(activityIdToken != null)
 					{
-						fElIdValue = Guid.Parse(fElId.Value<string>());
-						processElementData.ActivityId = fElIdValue;
+						processElementData.ActivityId = Guid.Parse(activityIdToken.Value<string>());
 					}
 				});
 			EnrichWithActivityStatus(_userConnection, ref result, (int)ProcessStatus.Completed);

@@ -94,8 +94,8 @@ namespace ProcessDataStatusMigration {
 			var timeoutDate = GetTimeoutDate(userConnection);
 			try {
 				LogInfo("Filling statuses");
-				var ruExecutor = new NewColumnsMigrationHelper(userConnection, LogInfo, rowsCount);
-				ruExecutor.FixElementsData(timeoutDate, enableFixDcmTransitions);
+				var migrationHelper = new NewColumnsMigrationHelper(userConnection, LogInfo, rowsCount);
+				migrationHelper.FixElementsData(timeoutDate, enableFixDcmTransitions);
 
 				LogInfo("Filling SubProcessSchemaElementUId");
 				var subProcessMigrationTool = new SubProcessSchemaElementUIdMigrationTool(rowsCount, timeoutDate, LogInfo, userConnection);

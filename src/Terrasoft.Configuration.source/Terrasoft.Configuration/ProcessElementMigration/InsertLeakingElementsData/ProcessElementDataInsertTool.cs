@@ -85,7 +85,7 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 				var schemaElements = GetProcessSchemaElements(schemaUId);
 				var propsBytes = (byte[]) reader.GetValue(2);
 				var propsData = Encoding.UTF8.GetString(propsBytes);
-				if (ContainsElementsData(propsData, schemaElements)) {
+				if (LacksElementsData(propsData, schemaElements)) {
 					processesWithoutRunningElements.Add(processId);
 				} else {
 					elementsToInsert[processId] = GetElementsToInsert(schemaUId, propsData);
@@ -107,7 +107,7 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 			return true;
 		}
 		
-		private static bool ContainsElementsData(string propsData, List<Guid> schemaElements)
+		private static bool LacksElementsData(string propsData, List<Guid> schemaElements)
 		{
 			var noDataInside = propsData.IndexOf("HM7", StringComparison.OrdinalIgnoreCase) < 0;
 			return noDataInside || !schemaElements.Any(e =>
@@ -144,14 +144,14 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 					var element = elementValues.Properties().First().Value;
 					var elementId = element["UId"].Value<string>();
 					var elementStatus = element["HK2"].Value<int>();
-					var elementData1 = new ElementData
+					var leakingElementData = new ElementData
 					{
 						SchemaElementUId = schemaElementUid,
 						PropertiesData = Encoding.UTF8.GetBytes(elementValues.ToString(Formatting.Indented)),
 						Id = new Guid(elementId),
 						Status = elementStatus
 					};
-					result.Add(elementData1);
+					result.Add(leakingElementData);
 				}
 			}
 

@@ -21,7 +21,7 @@ namespace ProcessDataStatusMigration.NewColumnsMigration
 		private readonly IFlowSchemaStateService _flowSchemaStateService;
 		private readonly FieldInfo _flowTokensFieldInfo =
 			typeof(FlowParallelGateway).GetField("_flowTokens", BindingFlags.NonPublic | BindingFlags.Instance);
-		private readonly PropertyInfo _visitedElementsFieldInfo =
+		private readonly PropertyInfo _visitedElementsPropertyInfo =
 			typeof(FlowVisitor).GetProperty("VisitedFlowElements", BindingFlags.NonPublic | BindingFlags.Instance);
 
 		private Action<string> Logger { get; set; }
@@ -30,7 +30,7 @@ namespace ProcessDataStatusMigration.NewColumnsMigration
 		private readonly DateTime _operationExecutionDate = DateTime.UtcNow.Date;
 
 		private List<FlowElement> FlowVisitedElementsFunc(FlowVisitor visitor)
-			=> (List<FlowElement>)_visitedElementsFieldInfo.GetValue(visitor);
+			=> (List<FlowElement>)_visitedElementsPropertyInfo.GetValue(visitor);
 
 		private HashSet<Guid> FlowTokensFunc(FlowElement gw)
 			=> (HashSet<Guid>)_flowTokensFieldInfo.GetValue(gw);

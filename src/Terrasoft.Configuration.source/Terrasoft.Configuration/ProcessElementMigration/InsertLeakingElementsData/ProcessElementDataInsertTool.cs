@@ -235,7 +235,7 @@ namespace ProcessDataStatusMigration.InsertLeakingElementsData
 						.As("SS")
 						.On("SPD", "SysSchemaId").IsEqual("SS", "Id")
 						.Where("SysSchemaId").In(Column.Parameters(partitionsOfIds));
-					new InsertSelect(_userConnection).Into("__tmpPrcElInsertionState")
+					new InsertSelect(_userConnection).Into(StateTableName)
 						.Set("Id", "ModifiedOn", "SchemaUId", "Ready")
 						.FromSelect(select)
 						.Execute(dbExecutor);

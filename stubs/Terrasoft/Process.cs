@@ -38,10 +38,7 @@ namespace Terrasoft.Core.Process
 
 	public class SequenceFlow
 	{
-		[JsonProperty("SourceUId")]
 		public Guid SourceFlowElementUId { get; set; }
-
-		[JsonProperty("TargetUId")]
 		public Guid TargetFlowElementUId { get; set; }
 	}
 
@@ -363,8 +360,6 @@ namespace Terrasoft.Core.Process
 
 namespace Terrasoft.Core.Factories
 {
-	using System;
-	using System.Collections.Generic;
 	using System.Linq;
 	using Terrasoft.Core.Process;
 
@@ -380,16 +375,10 @@ namespace Terrasoft.Core.Factories
 		public object Value { get; }
 	}
 
+	/// <summary>Gives the one interface that src/ asks for, made with its userConnection argument.</summary>
 	public static class ClassFactory
 	{
-		private static readonly Dictionary<Type, Type> Bindings = new Dictionary<Type, Type> {
-			[typeof(IProcessDataContractFilterConverter)] = typeof(ProcessDataContractFilterConverter)
-		};
-
-		public static T Get<T>(params ConstructorArgument[] arguments)
-		{
-			var constructor = Bindings[typeof(T)].GetConstructors().First(c => c.GetParameters().Length == arguments.Length);
-			return (T)constructor.Invoke(constructor.GetParameters().Select(p => arguments.First(a => a.Name == p.Name).Value).ToArray());
-		}
+		public static T Get<T>(params ConstructorArgument[] arguments) =>
+			(T)(object)new ProcessDataContractFilterConverter((UserConnection)arguments.First(a => a.Name == "userConnection").Value);
 	}
 }

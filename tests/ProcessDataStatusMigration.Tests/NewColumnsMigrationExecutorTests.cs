@@ -14,7 +14,7 @@ namespace ProcessDataStatusMigration.Tests
 			INSERT INTO SysSchema VALUES ({G(1)}, {G(2)}, 'Case', 'DcmSchemaManager', '{{""FlowElements"": [
 				{{""UId"": ""00000000-0000-0000-0000-000000000071"", ""Name"": ""Stage""}},
 				{{""UId"": ""00000000-0000-0000-0000-000000000072"", ""BpmnElementName"": ""PG""}}],
-				""SequenceFlows"": [{{""SourceUId"": ""00000000-0000-0000-0000-000000000071"", ""TargetUId"": ""00000000-0000-0000-0000-000000000072""}}]}}');
+				""SequenceFlows"": [{{""SourceFlowElementUId"": ""00000000-0000-0000-0000-000000000071"", ""TargetFlowElementUId"": ""00000000-0000-0000-0000-000000000072""}}]}}');
 			INSERT INTO SysProcessData (Id, SysSchemaId, Status, PropertiesData) VALUES ({G(21)}, {G(1)}, 1, {Json("{'p': {'HK2': 1, 'HM12': true}}")});
 			INSERT INTO SysProcessElementData (Id, SysProcessId, Status, PropertiesData) VALUES ({G(31)}, {G(21)}, 0,
 				{Json("{'e': {'HK1': 'Stage', 'HK2': 1, 'CurrentActivityId': '00000000-0000-0000-0000-000000000041'}}")});
